@@ -95,7 +95,8 @@ internal sealed class NativeContent
         {
             // The OR adds TLS 1.2 and keeps whatever protocols are already enabled.
             System.Net.ServicePointManager.SecurityProtocol|=System.Net.SecurityProtocolType.Tls12;
-            var request=(System.Net.HttpWebRequest)System.Net.WebRequest.Create(FeedbackAddress);
+            // VELVOBEX_FEEDBACK_ADDRESS, when set, takes the place of the website address.
+            var request=(System.Net.HttpWebRequest)System.Net.WebRequest.Create(Environment.GetEnvironmentVariable("VELVOBEX_FEEDBACK_ADDRESS")??FeedbackAddress);
             request.Method="POST";request.ContentType="application/json";request.Timeout=20000;request.ReadWriteTimeout=20000;request.UserAgent="Paintbay desktop";request.AllowAutoRedirect=false;
             byte[] bytes=Encoding.UTF8.GetBytes(body);request.ContentLength=bytes.Length;
             using(Stream stream=request.GetRequestStream())stream.Write(bytes,0,bytes.Length);

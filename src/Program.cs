@@ -50,7 +50,7 @@ internal sealed class DesktopWindow : Form {
         // The 4px top padding leaves the strip that WndProc reports as a top resize edge; it
         // matches TopResize and is removed while maximized.
         Padding = new Padding(0, 4, 0, 0);
-        Controls.Add(web); Controls.Add(loading);
+        Controls.Add(loading); Controls.Add(web);
         if (check) { ShowInTaskbar = false; Opacity = 0; }
         // The wait never times out (-1) and is not one-shot, so every signal of the event brings
         // the window forward. The callback runs on the thread pool, so it is marshalled with
