@@ -80,14 +80,14 @@ namespace Microsoft.Web.WebView2.Core
         private readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
         private int nextId;
         private string session, page;
-        internal bool Closing;
+        private bool closing;
         public uint BrowserProcessId { get { return (uint)process.Id; } }
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs> NavigationStarting;
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
-        // Headless Chromium shows no permission prompt and denies every request itself, so this
-        // event is never raised.
+        // Headless Chromium shows no permission prompt and grants nothing itself, so this event
+        // is never raised.
         public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
@@ -146,7 +146,7 @@ namespace Microsoft.Web.WebView2.Core
                 else answer.SetException(new InvalidOperationException(json.Serialize(m["error"])));
             }
             process.WaitForExit();
-            Post(() => { if (!Closing && ProcessFailed != null) ProcessFailed(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.BrowserProcessExited, ExitCode = process.ExitCode }); });
+            Post(() => { if (!closing && ProcessFailed != null) ProcessFailed(this, new CoreWebView2ProcessFailedEventArgs { ProcessFailedKind = CoreWebView2ProcessFailedKind.BrowserProcessExited, ExitCode = process.ExitCode }); });
         }
 
         private void Post(Action action) { try { owner.BeginInvoke(action); } catch (InvalidOperationException) { } }
@@ -217,7 +217,7 @@ namespace Microsoft.Web.WebView2.Core
         public void Navigate(string uri) { Send("Page.navigate", new { url = uri }); }
         public void PostWebMessageAsJson(string webMessageAsJson)
         { Send("Runtime.evaluate", new { expression = "chrome.webview.dispatchEvent(new MessageEvent(\"message\",{data:" + webMessageAsJson + "}))" }); }
-        internal void Close() { Closing = true; Send("Browser.close", null, false); }
+        internal void Close() { closing = true; Send("Browser.close", null, false); }
     }
 }
 
