@@ -99,10 +99,10 @@ internal sealed class DesktopWindow : Form {
 
     protected override void OnHandleCreated(EventArgs e) {
         base.OnHandleCreated(e);
-        int rounded = 1, backdrop = 2, border = 2828582;
-        DwmSetWindowAttribute(Handle, 20, ref rounded, 4);  // dark native frame
+        int dark = 1, rounded = 2, border = 2828582;
+        DwmSetWindowAttribute(Handle, 20, ref dark, 4);     // dark native frame
         DwmSetWindowAttribute(Handle, 34, ref border, 4);   // subtle native border
-        DwmSetWindowAttribute(Handle, 33, ref backdrop, 4); // rounded corners
+        DwmSetWindowAttribute(Handle, 33, ref rounded, 4);  // rounded corners
         // Applied after the DWM attributes so the frame is recalculated and WM_NCCALCSIZE runs
         // again.
         SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, 0x27); // frame change
