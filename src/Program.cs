@@ -47,9 +47,9 @@ internal sealed class DesktopWindow : Form {
         MinimumSize = new Size(1060, 700);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         StartPosition = FormStartPosition.CenterScreen; BackColor = Chrome;
-        // The 4px top padding leaves the strip that WndProc reports as a top resize edge; it
-        // matches TopResize and is removed while maximized.
-        Padding = new Padding(0, 4, 0, 0);
+        // The top padding leaves the strip that WndProc reports as a top resize edge; it is
+        // removed while maximized.
+        Padding = new Padding(0, TopResize, 0, 0);
         Controls.Add(loading); Controls.Add(web);
         if (check) { ShowInTaskbar = false; Opacity = 0; }
         // The wait never times out (-1) and is not one-shot, so every signal of the event brings
@@ -146,7 +146,7 @@ internal sealed class DesktopWindow : Form {
         // padding and notifies the page. Minimizing is ignored.
         if (WindowState == FormWindowState.Minimized || maximized == wasMaximized) return;
         wasMaximized = maximized;
-        Padding = new Padding(0, maximized ? 0 : 4, 0, 0);
+        Padding = new Padding(0, maximized ? 0 : TopResize, 0, 0);
         SendWindowState("window-state");
     }
 
