@@ -95,7 +95,7 @@ internal sealed class DesktopWindow : Form {
     private const int WM_NCCALCSIZE = 0x0083, WM_NCHITTEST = 0x0084,
         WM_NCLBUTTONDOWN = 0x00A1, HTCLIENT = 1, HTCAPTION = 2, HTTOP = 12, HTTOPLEFT = 13,
         HTTOPRIGHT = 14;
-    private const int TopResize = 4;
+    private const int TopResize = 4, CornerResize = 12;
 
     protected override void OnHandleCreated(EventArgs e) {
         base.OnHandleCreated(e);
@@ -135,8 +135,8 @@ internal sealed class DesktopWindow : Form {
             Point p = PointToClient(new Point(
                 unchecked((short)m.LParam.ToInt64()), unchecked((short)(m.LParam.ToInt64() >> 16))));
             if (p.Y < TopResize)
-                m.Result = p.X < HTTOP ? (IntPtr)HTTOPLEFT : p.X >= ClientSize.Width - HTTOP
-                    ? (IntPtr)HTTOPRIGHT : (IntPtr)HTTOP;
+                m.Result = p.X < CornerResize ? (IntPtr)HTTOPLEFT
+                    : p.X >= ClientSize.Width - CornerResize ? (IntPtr)HTTOPRIGHT : (IntPtr)HTTOP;
         }
     }
 
