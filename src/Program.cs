@@ -217,7 +217,7 @@ internal sealed class DesktopWindow : Form {
             web.CoreWebView2.NavigationStarting += (sender, e) => {
                 // Only studio addresses may load, and only until "app-ready". After that, every
                 // navigation is cancelled.
-                if (!(e.Uri.StartsWith("https://studio.bikepainter.local/", StringComparison.Ordinal)
+                if (!(e.Uri.StartsWith(NativeContent.Origin + "/", StringComparison.Ordinal)
                     && !ready)) e.Cancel = true;
             };
             web.CoreWebView2.NewWindowRequested += (sender, e) => {
@@ -240,7 +240,7 @@ internal sealed class DesktopWindow : Form {
             };
             web.CoreWebView2.WebMessageReceived += async (sender, e) => {
                 // Messages from any other origin are ignored.
-                if (!e.Source.StartsWith("https://studio.bikepainter.local/", StringComparison.Ordinal)) return;
+                if (!e.Source.StartsWith(NativeContent.Origin + "/", StringComparison.Ordinal)) return;
                 try {
                     Dictionary<string, object> message =
                         json.Deserialize<Dictionary<string, object>>(e.WebMessageAsJson);
@@ -278,7 +278,7 @@ internal sealed class DesktopWindow : Form {
             // runs.
             if (check) await web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
                 "window.bikePainterDesktopCheck=true;");
-            web.CoreWebView2.Navigate("https://studio.bikepainter.local/");
+            web.CoreWebView2.Navigate(NativeContent.Origin + "/");
         } catch (WebView2RuntimeNotFoundException) {
             Fail(new Exception("Velvobex needs Microsoft Edge WebView2 Runtime. Install it from https://developer.microsoft.com/microsoft-edge/webview2/ and open the app again. See START-HERE.md."));
         } catch (Exception error) { Fail(error); }
