@@ -48,8 +48,7 @@ internal sealed class NativeContent
         string path=Uri.UnescapeDataString(u.AbsolutePath).TrimStart('/');
         if(method=="POST"&&path=="save")
         {
-            // This size cap matches the serializer's MaxJsonLength.
-            if(requestOrigin!=Origin||contentType!="application/json"||body==null||body.Length>350000000)return Text("Invalid save request.","text/plain",403);
+            if(requestOrigin!=Origin||contentType!="application/json"||body==null||body.Length>json.MaxJsonLength)return Text("Invalid save request.","text/plain",403);
             try
             {
                 var data=json.Deserialize<Dictionary<string,string>>(body);string requested;string encoded;
