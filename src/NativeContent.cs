@@ -77,7 +77,7 @@ internal sealed class NativeContent
         if(path.Length==0)path="index.html";
         // saved may be relative, so it is resolved again here. Substring(6) removes "Saved/". Only
         // existing files with a known extension inside that folder are served.
-        if(path.StartsWith("Saved/",StringComparison.OrdinalIgnoreCase)){try{string sr=Path.GetFullPath(saved).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;string f=Path.GetFullPath(Path.Combine(sr,path.Substring(6).Replace('/',Path.DirectorySeparatorChar)));string mimeS;if(!f.StartsWith(sr,StringComparison.OrdinalIgnoreCase)||!Mime.TryGetValue(Path.GetExtension(f),out mimeS)||!File.Exists(f))return Text("Not found.","text/plain",404);return new NativeResponse{Body=File.ReadAllBytes(f),Mime=mimeS};}catch(Exception){return Text("Not found.","text/plain",404);}}
+        if(path.StartsWith("Saved/",StringComparison.OrdinalIgnoreCase)){try{string savedRoot=Path.GetFullPath(saved).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;string file=Path.GetFullPath(Path.Combine(savedRoot,path.Substring(6).Replace('/',Path.DirectorySeparatorChar)));string mime;if(!file.StartsWith(savedRoot,StringComparison.OrdinalIgnoreCase)||!Mime.TryGetValue(Path.GetExtension(file),out mime)||!File.Exists(file))return Text("Not found.","text/plain",404);return new NativeResponse{Body=File.ReadAllBytes(file),Mime=mime};}catch(Exception){return Text("Not found.","text/plain",404);}}
         try
         {
             // Requests for tool, test, cache or package folders anywhere in the path get the same
