@@ -61,7 +61,7 @@ internal sealed class NativeContent
                 // Suffixes always go on the original stem: Check.paintbay, then Check-1.paintbay,
                 // then Check-2.paintbay. The lock keeps saves on this instance from racing for the
                 // same name.
-                lock(saveLock){Directory.CreateDirectory(saved);string stem=Path.GetFileNameWithoutExtension(requested);string ext=Path.GetExtension(requested);string name=requested;for(int n=1;;n++){try{using(var f=new FileStream(Path.Combine(this.saved,name),FileMode.CreateNew,FileAccess.Write,FileShare.None))f.Write(bytes,0,bytes.Length);break;}catch(IOException){if(!File.Exists(Path.Combine(this.saved,name)))throw;name=stem+"-"+n+ext;}}return Text(json.Serialize(new{saved=true,file="Saved/"+name,name=name}),"application/json",200);} 
+                lock(saveLock){Directory.CreateDirectory(saved);string stem=Path.GetFileNameWithoutExtension(requested);string ext=Path.GetExtension(requested);string name=requested;for(int n=1;;n++){try{using(var f=new FileStream(Path.Combine(saved,name),FileMode.CreateNew,FileAccess.Write,FileShare.None))f.Write(bytes,0,bytes.Length);break;}catch(IOException){if(!File.Exists(Path.Combine(saved,name)))throw;name=stem+"-"+n+ext;}}return Text(json.Serialize(new{saved=true,file="Saved/"+name,name=name}),"application/json",200);} 
             }catch(Exception){return Text("Could not save. Check that the app folder is writable.","text/plain",400);}
         }
         if(method=="POST"&&path=="feedback")
