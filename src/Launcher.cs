@@ -61,7 +61,7 @@ static class Launcher
                 try { browserClosed = Process.GetProcessById(app.BrowserProcessId).WaitForExit(10000); }
                 catch (ArgumentException) { }
                 app.WriteCheckResult(browserClosed);
-                return app.CheckPassed && browserClosed != false ? 0 : 1;
+                return app.CheckPassed && browserClosed ? 0 : 1;
             }
         }
         catch (Exception ex)
