@@ -36,7 +36,7 @@ internal sealed class DesktopWindow : Form {
     public int BrowserProcessId { get; private set; }
 
     public DesktopWindow(string folder, string appFolder, string identity, bool isCheck,
-                         System.Threading.EventWaitHandle activate) {
+                         EventWaitHandle activate) {
         root = folder; files = appFolder; check = isCheck;
         // Check mode stores into a fresh uniquely named folder under .runtime, so a self-check
         // never touches the user's Saved projects.
